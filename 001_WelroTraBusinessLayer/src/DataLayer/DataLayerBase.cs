@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Data.Common;
 using System.Text;
@@ -52,7 +53,10 @@ namespace WelroTra.BusinessLayer.DataLayer
         private void InitClass()
         {
             _mainConnection = new SqlConnection();
-            _mainConnection.ConnectionString = "Data Source=203.0.113.50\\Sql;Initial Catalog=WelroTra;User ID=appuser;Password=YOUR_PASSWORD";
+            // The "WelroTra" connection string of the calling program's config; the fixed text is
+            // only the default where none is given.
+            ConnectionStringSettings setting = ConfigurationManager.ConnectionStrings["WelroTra"];
+            _mainConnection.ConnectionString = setting != null ? setting.ConnectionString : "Data Source=203.0.113.50\\Sql;Initial Catalog=WelroTra;User ID=appuser;Password=YOUR_PASSWORD";
             _isDisposed = false;
         }
 
