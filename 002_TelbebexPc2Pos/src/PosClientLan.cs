@@ -524,9 +524,10 @@ namespace Telbebex.Pc2Pos
 
                 }
 
-                // sendMsg is filled here but not sent or checksummed in this branch. Only the
-                // bytes up to pointingLen are sent below.
+                // The LRC covers every byte after STX up to the 0x03 (the rest of the buffer is
+                // zero) and is stored just past it, as in the split layout.
                 Array.Copy(msg, 1, sendMsg, 0, msg.Length - 2);
+                msg[pointingLen] = Utility.GetLRC(sendMsg);
                 LogHelper.ErrorLog.InfoFormat("8888");
                 #endregion
             }
@@ -671,8 +672,8 @@ namespace Telbebex.Pc2Pos
             }
             try
             {
-                // Sends msg[0..pointingLen] inclusive. In the split layout this includes the LRC
-                // byte. In the single layout it includes one byte past the last 0x03.
+                // Sends msg[0..pointingLen] inclusive, which ends with the LRC byte in both
+                // layouts.
                 var messageToSend = new byte[pointingLen + 1];
                 Array.Copy(msg, 0, messageToSend, 0, pointingLen + 1);
                 LogHelper.ErrorLog.InfoFormat("9999");

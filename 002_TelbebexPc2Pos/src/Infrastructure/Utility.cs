@@ -143,7 +143,7 @@ namespace Infrastructure
 			return s.ToString() ;
 		}
 
-		public static string GetMasked(string pan)
+		public static string GetMasked(this string pan)
 		{
 			if(pan.Length == 16)
 				return		pan.Substring(0,6) 
@@ -165,7 +165,7 @@ namespace Infrastructure
 			return pan ;
 		}
 
-		public static string hexString(byte[] b)
+		public static string hexString(this byte[] b)
 		{
 			StringBuilder s = new StringBuilder(b.Length*2) ;
 			char hi,lo ;
