@@ -584,9 +584,9 @@ namespace Telbebex.Pc2Pos
                 var amount7BcdShare = new byte[8];
                 var amount8BcdShare = new byte[8];
                 authorizationD = Encoding.ASCII.GetBytes(authorizationId);
-                // 124 bytes. With no receipt lines, 42 header bytes plus 10 amount blocks of 8
-                // bytes put 0x03 at index 122 and the LRC at 123, which fills the buffer exactly.
-                msg = new byte[7 + 36 + 81];
+                // 1124 bytes, as in PosClient: room for the receipt block (up to 350 characters
+                // of items and values) ahead of the 10 amount blocks of 8 bytes, ETX and LRC.
+                msg = new byte[1124];
                 sendMsg = new byte[msg.Length - 2];
 
                 #region <<Normal Convention>>
