@@ -104,6 +104,8 @@ namespace PosTerminalStandIn
                             }
                         }
                     }
+                    // The terminal prints the receipt, or shows the refusal, before its EOT.
+                    Thread.Sleep(300);
                     stream.WriteByte(Eot);
                     Step("EOT");
                     // Leaves the PC time to read the EOT before the connection closes.

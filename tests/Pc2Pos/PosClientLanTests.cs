@@ -14,14 +14,14 @@ namespace Tests.Pc2Pos
     /// </summary>
     public class PosClientLanTests
     {
-        private static List<PrintItemResult> NoLines()
+        internal static List<PrintItemResult> NoLines()
         {
             return new List<PrintItemResult>();
         }
 
-        private static List<PrintItemResult> Lines(int count, int itemLength, int valueLength)
+        internal static List<PrintItemResult> Lines(int count, int itemLength, int valueLength)
         {
-            return Enumerable.Range(0, count).Select(i => new PrintItemResult { Item = new string((char)('a' + i), itemLength), Value = new string('9', valueLength) }).ToList();
+            return Enumerable.Range(0, count).Select(i => new PrintItemResult { Item = new string("ابپتثجچ"[i % 7], itemLength), Value = new string('9', valueLength) }).ToList();
         }
 
         [Fact]
