@@ -29,7 +29,8 @@ namespace SqlServerStandIn
             Table t;
             if (!_server.Procedures.Contains(_name) || cut < 0 || !_server.Tables.TryGetValue(_name.Substring(0, cut), out t))
                 throw new SqlFault(2812, "Could not find stored procedure '" + name + "'.");
-            _params = ps.ToDictionary(p => p.Name.TrimStart('@'), StringComparer.OrdinalIgnoreCase);
+            // The schema's procedures declare no defaults, so a parameter sent as DEFAULT counts as not supplied.
+            _params = ps.Where(p => !p.Default).ToDictionary(p => p.Name.TrimStart('@'), StringComparer.OrdinalIgnoreCase);
 
             string table = Q(t.Name), all = string.Join(", ", t.Columns.Select(c => Q(c.Name)));
             List<TdsType> values = t.Columns.Where(c => !c.Identity).ToList();

@@ -1,7 +1,6 @@
 // A stand-in for Microsoft SQL Server, used by the tests and the example of 001_WelroTraBusinessLayer.
 // It is not SQL Server: see TdsServer.cs. Start: mono SqlServerStandIn.exe <port> [schema.sql]
 using System;
-using System.IO;
 using System.Threading;
 
 namespace SqlServerStandIn
@@ -16,22 +15,11 @@ namespace SqlServerStandIn
                 Console.Error.WriteLine("usage: mono SqlServerStandIn.exe <port> [schema.sql]");
                 return 2;
             }
-            string schema = args.Length > 1 ? args[1] : FindSchema(AppDomain.CurrentDomain.BaseDirectory);
+            string schema = args.Length > 1 ? args[1] : TdsServer.FindSchema(AppDomain.CurrentDomain.BaseDirectory);
             new TdsServer(port, schema).Start();
             Console.WriteLine("SQL Server stand-in listening on 127.0.0.1:{0}, schema {1}", port, schema);
             Thread.Sleep(Timeout.Infinite);
             return 0;
-        }
-
-        // Without a schema argument: the repository's 001_WelroTraBusinessLayer/sql/WelroTra.sql above the program.
-        static string FindSchema(string dir)
-        {
-            for (var d = new DirectoryInfo(dir); d != null; d = d.Parent)
-            {
-                string path = Path.Combine(d.FullName, "001_WelroTraBusinessLayer", "sql", "WelroTra.sql");
-                if (File.Exists(path)) return path;
-            }
-            throw new FileNotFoundException("001_WelroTraBusinessLayer/sql/WelroTra.sql not found; pass the schema path");
         }
     }
 }

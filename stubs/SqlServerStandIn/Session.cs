@@ -15,7 +15,7 @@ namespace SqlServerStandIn
     public class Param
     {
         public string Name;     // as sent, with its @
-        public bool Output;
+        public bool Output, Default; // Default: sent without a value (SqlParameter.Value null)
         public TdsType Type;
         public object Value;    // null for NULL
     }
@@ -49,6 +49,7 @@ namespace SqlServerStandIn
         {
             _server = server;
             _client = client;
+            _client.NoDelay = true;
             _net = client.GetStream();
         }
 
@@ -128,8 +129,10 @@ namespace SqlServerStandIn
             {
                 int n = Math.Min(_packetSize - 8, payload.Length - offset);
                 bool last = offset + n == payload.Length;
-                _net.Write(new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0x33, id++, 0 }, 0, 8);
-                _net.Write(payload, offset, n);
+                var packet = new byte[n + 8];
+                new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0x33, id++, 0 }.CopyTo(packet, 0);
+                Buffer.BlockCopy(payload, offset, packet, 8, n);
+                _net.Write(packet, 0, packet.Length);
                 offset += n;
             } while (offset < payload.Length);
             _net.Flush();
@@ -229,7 +232,8 @@ namespace SqlServerStandIn
             for (Stream s = r.BaseStream; s.Position < s.Length && s.ReadByte() is int b && b != 0x80 && b != 0xFF; )
             {
                 s.Position--;
-                var p = new Param { Name = BVarChar(r), Output = (r.ReadByte() & 0x01) != 0 };
+                byte status;
+                var p = new Param { Name = BVarChar(r), Output = ((status = r.ReadByte()) & 0x01) != 0, Default = (status & 0x02) != 0 };
                 ReadValue(r, p);
                 ps.Add(p);
             }

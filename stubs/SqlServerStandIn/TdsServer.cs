@@ -127,6 +127,17 @@ namespace SqlServerStandIn
             catch (ObjectDisposedException) { }
         }
 
+        // The repository's 001_WelroTraBusinessLayer/sql/WelroTra.sql, looked for in dir and the folders above it.
+        public static string FindSchema(string dir)
+        {
+            for (var d = new DirectoryInfo(dir); d != null; d = d.Parent)
+            {
+                string path = Path.Combine(d.FullName, "001_WelroTraBusinessLayer", "sql", "WelroTra.sql");
+                if (File.Exists(path)) return path;
+            }
+            throw new FileNotFoundException("001_WelroTraBusinessLayer/sql/WelroTra.sql not found; pass the schema path");
+        }
+
         // WAL lets readers and one writer work side by side; a writer waits for another up to the busy timeout.
         internal SqliteConnection OpenDatabase()
         {

@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using WelroTra.BusinessLayer;
+using WelroTra.PartialBusiness;
+using Xunit;
+
+namespace Tests.BusinessLayer
+{
+    /// <summary>The rules and error paths jobs B1-B5 rest on.</summary>
+    [Collection("WelroTra")]
+    public class WelroTraRuleTests
+    {
+        public WelroTraRuleTests()
+        {
+            SqlServerFixture.Clean();
+        }
+
+        [Fact]
+        public void NextIsOneOnAnEmptyTableAndWhereNoRowMatches()
+        {
+            Assert.Equal(1, clsTypeFactory.Next(clsType.clsTypeFields.ID));
+            clsObjectFactory.Insert(SqlServerFixture.NewObject("a.pdf"));
+            Assert.Equal(1L, clsObjectFactory.Next(clsObject.clsObjectFields.IDMaster, "TypeID = 2"));
+        }
+
+        public static IEnumerable<object[]> WritesMatchingNoRow()
+        {
+            yield return new object[] { (Func<bool>)(() => clsTypeFactory.Update(new clsType { ID = 9, Name = "x" })) };
+            yield return new object[] { (Func<bool>)(() => clsTypeFactory.Update(new clsType { ID = 1, Name = "x" }, "Name = 'none'")) };
+            yield return new object[] { (Func<bool>)(() => clsObjectFactory.Update(new clsObject { ID = 999, IDMaster = 1 })) };
+            yield return new object[] { (Func<bool>)(() => clsBinaryFilesFactory.Update(new clsBinaryFiles { BinaryID = 9, FileData = new byte[0] })) };
+            yield return new object[] { (Func<bool>)(() => clsTypeFactory.Delete(new clsTypeKeys(9))) };
+            yield return new object[] { (Func<bool>)(() => clsObjectFactory.Delete("FileName = 'none'")) };
+            yield return new object[] { (Func<bool>)(() => clsXmlFilesFactory.Delete(clsXmlFiles.clsXmlFilesFields.XmlID, 9)) };
+        }
+
+        [Theory]
+        [MemberData(nameof(WritesMatchingNoRow))]
+        public void UpdateOrDeleteMatchingNoRowReturnsFalse(Func<bool> write)
+        {
+            clsTypeFactory.Insert(new clsType { ID = 1, Name = "pdf" });
+            clsObjectFactory.Insert(SqlServerFixture.NewObject("a.pdf"));
+            clsXmlFilesFactory.Insert(new clsXmlFiles { XmlID = 1, FileData = "<a />" });
+
+            Assert.False(write());
+        }
+
+        [Fact]
+        public void ReminderFactoryRollsBackTheFileRowWhenItsContentsFail()
+        {
+            // Contents without FileData reach the database (this factory does not validate) and are refused there.
+            Exception ex = Assert.ThrowsAny<Exception>(() => clsReminderFactory.Insert(SqlServerFixture.NewObject("a.pdf"), new clsBinaryFiles()));
+            Assert.IsType<SqlException>(ex.InnerException);
+            Assert.Empty(clsObjectFactory.GetAll());
+
+            clsObject file = SqlServerFixture.NewObject("b.pdf");
+            clsReminderFactory.Insert(file, new clsBinaryFiles { FileData = new byte[] { 1 } });
+            file.Size = "2 KB";
+            Assert.ThrowsAny<Exception>(() => clsReminderFactory.Update(file, new clsBinaryFiles { BinaryID = file.ID }));
+            Assert.Equal("12 KB", clsObjectFactory.GetByPrimaryKey(new clsObjectKeys(file.ID)).Size);
+        }
+
+        public static IEnumerable<object[]> MissingKeys()
+        {
+            yield return new object[] { (Func<object>)(() => clsTypeFactory.GetByPrimaryKey(new clsTypeKeys(9))) };
+            yield return new object[] { (Func<object>)(() => clsObjectFactory.GetByPrimaryKey(new clsObjectKeys(9))) };
+            yield return new object[] { (Func<object>)(() => clsBinaryFilesFactory.GetByPrimaryKey(new clsBinaryFilesKeys(9))) };
+            yield return new object[] { (Func<object>)(() => clsXmlFilesFactory.GetByPrimaryKey(new clsXmlFilesKeys(9))) };
+        }
+
+        [Theory]
+        [MemberData(nameof(MissingKeys))]
+        public void GetByPrimaryKeyOfAMissingKeyIsNull(Func<object> get)
+        {
+            Assert.Null(get());
+        }
+    }
+}
