@@ -84,12 +84,13 @@ namespace SqlServerStandIn
         public TdsServer(int port, string schemaPath)
         {
             _port = port;
-            _dbFile = Path.Combine(Path.GetTempPath(), "SqlServerStandIn-" + Guid.NewGuid().ToString("N") + ".db");
+            _dbFile = Path.Combine(Path.GetTempPath(), "SqlServerStandIn-" + port + ".db"); // emptied on Start
             ReadSchema(File.ReadAllText(schemaPath));
         }
 
         public void Start()
         {
+            DeleteDatabase();
             using (var db = OpenDatabase())
             {
                 Exec(db, "PRAGMA journal_mode=WAL");
@@ -107,6 +108,11 @@ namespace SqlServerStandIn
         {
             _listener.Stop();
             lock (_sessions) foreach (Session s in _sessions.ToArray()) s.Close();
+            DeleteDatabase();
+        }
+
+        void DeleteDatabase()
+        {
             foreach (string suffix in new[] { "", "-wal", "-shm" })
                 try { File.Delete(_dbFile + suffix); } catch (IOException) { }
         }
