@@ -82,8 +82,10 @@ namespace SqlServerStandIn
                     Send(((MemoryStream)w.BaseStream).ToArray());
                 }
             }
-            catch (IOException) { }
-            catch (ObjectDisposedException) { }
+            catch (Exception ex)
+            {
+                if (!(ex is IOException || ex is ObjectDisposedException)) Console.Error.WriteLine("SqlServerStandIn: " + ex);
+            }
             finally
             {
                 _client.Close();
@@ -228,12 +230,13 @@ namespace SqlServerStandIn
             string name = Chars(r, nameLength);
             r.ReadUInt16(); // option flags
             var ps = new List<Param>();
-            // Up to the end, or to a batch separator (0x80, 0xFF): the stand-in runs one call per request.
-            for (Stream s = r.BaseStream; s.Position < s.Length && s.ReadByte() is int b && b != 0x80 && b != 0xFF; )
+            // Parameters up to the end, or to a batch separator (0x80, 0xFF): the stand-in runs one call per request.
+            while (r.BaseStream.Position < r.BaseStream.Length && NextByte(r) != 0x80 && NextByte(r) != 0xFF)
             {
-                s.Position--;
-                byte status;
-                var p = new Param { Name = BVarChar(r), Output = ((status = r.ReadByte()) & 0x01) != 0, Default = (status & 0x02) != 0 };
+                var p = new Param { Name = BVarChar(r) };
+                byte status = r.ReadByte();
+                p.Output = (status & 0x01) != 0;
+                p.Default = (status & 0x02) != 0;
                 ReadValue(r, p);
                 ps.Add(p);
             }
@@ -271,65 +274,43 @@ namespace SqlServerStandIn
             var t = p.Type = new TdsType { Name = p.Name, Type = r.ReadByte() };
             switch (t.Type)
             {
-                case 0x26: case 0x68: case 0x6D:
+                case 0x26:
                     t.Length = r.ReadByte();
-                    p.Value = ReadFixed(r, t.Type, r.ReadByte());
+                    p.Value = ReadInt(r, r.ReadByte());
                     break;
-                case 0xE7: case 0xEF: case 0xA5: case 0xAD:
+                case 0xE7: case 0xA5:
                     t.Length = r.ReadUInt16();
-                    bool text = t.Type == 0xE7 || t.Type == 0xEF;
-                    if (text) r.ReadBytes(5); // collation
+                    if (t.Type == 0xE7) r.ReadBytes(5); // collation
                     byte[] bytes = t.Length == 0xFFFF ? ReadPlp(r) : ReadShortBytes(r);
-                    p.Value = bytes == null ? null : text ? (object)Encoding.Unicode.GetString(bytes) : bytes;
-                    t.Type = text ? (byte)0xE7 : (byte)0xA5;
+                    p.Value = bytes == null || t.Type == 0xA5 ? (object)bytes : Encoding.Unicode.GetString(bytes);
                     break;
                 case 0xF1:
-                    if (r.ReadByte() != 0) { BVarChar(r); BVarChar(r); Chars(r, r.ReadUInt16()); } // schema collection
+                    r.ReadByte(); // 0: no schema collection
                     t.Length = 0xFFFF;
                     byte[] xml = ReadPlp(r);
                     p.Value = xml == null ? null : Encoding.Unicode.GetString(xml).TrimStart('\uFEFF');
-                    break;
-                case 0x62:
-                    r.ReadInt32();
-                    p.Value = ReadVariant(r);
-                    t.Type = 0xE7; // an output sql_variant is sent back as nvarchar(max)
-                    t.Length = 0xFFFF;
                     break;
                 default:
                     throw new SqlFault(40000, string.Format("Parameter {0}: TDS type 0x{1:X2} is not supported by the stand-in.", p.Name, t.Type));
             }
         }
 
-        static object ReadFixed(BinaryReader r, byte type, int length)
+        static int NextByte(BinaryReader r)
         {
-            if (length == 0) return null;
-            if (type == 0x6D) return length == 4 ? (object)r.ReadSingle() : r.ReadDouble();
+            int b = r.BaseStream.ReadByte();
+            r.BaseStream.Position--;
+            return b;
+        }
+
+        static object ReadInt(BinaryReader r, int length)
+        {
             switch (length)
             {
+                case 0: return null;
                 case 1: return r.ReadByte();
                 case 2: return r.ReadInt16();
                 case 4: return r.ReadInt32();
                 default: return r.ReadInt64();
-            }
-        }
-
-        static object ReadVariant(BinaryReader r)
-        {
-            int length = r.ReadInt32();
-            if (length == 0) return null;
-            byte type = r.ReadByte(), propBytes = r.ReadByte();
-            r.ReadBytes(propBytes);
-            byte[] data = r.ReadBytes(length - 2 - propBytes);
-            switch (type)
-            {
-                case 0x30: case 0x32: return data[0];
-                case 0x34: return BitConverter.ToInt16(data, 0);
-                case 0x38: return BitConverter.ToInt32(data, 0);
-                case 0x7F: return BitConverter.ToInt64(data, 0);
-                case 0x3E: return BitConverter.ToDouble(data, 0);
-                case 0xE7: case 0xEF: return Encoding.Unicode.GetString(data);
-                case 0xA5: case 0xAD: return data;
-                default: throw new SqlFault(40000, string.Format("sql_variant base type 0x{0:X2} is not supported by the stand-in.", type));
             }
         }
 
@@ -359,7 +340,7 @@ namespace SqlServerStandIn
             {
                 request();
             }
-            catch (Exception ex) when (!(ex is IOException) || ex is EndOfStreamException)
+            catch (Exception ex)
             {
                 w.BaseStream.SetLength(0);
                 int number = ex is SqlFault ? ((SqlFault)ex).Number : 50000;
@@ -429,24 +410,23 @@ namespace SqlServerStandIn
             }
         }
 
-        // SqlClient reads a column that is not nullable as the fixed-length type (INT1, INT2, INT4, INT8, BIT, FLT4, FLT8).
+        // SqlClient reads an int column that is not nullable as the fixed-length type (INT1, INT2, INT4, INT8).
         static bool IsFixed(TdsType t)
         {
-            return !t.Nullable && (t.Type == 0x26 || t.Type == 0x68 || t.Type == 0x6D);
+            return !t.Nullable && t.Type == 0x26;
         }
 
         static void WriteTypeInfo(BinaryWriter w, TdsType t)
         {
             if (IsFixed(t))
             {
-                w.Write(t.Type == 0x68 ? (byte)0x32 : t.Type == 0x6D ? (t.Length == 4 ? (byte)0x3B : (byte)0x3E)
-                    : t.Length == 1 ? (byte)0x30 : t.Length == 2 ? (byte)0x34 : t.Length == 4 ? (byte)0x38 : (byte)0x7F);
+                w.Write(t.Length == 1 ? (byte)0x30 : t.Length == 2 ? (byte)0x34 : t.Length == 4 ? (byte)0x38 : (byte)0x7F);
                 return;
             }
             w.Write(t.Type);
             switch (t.Type)
             {
-                case 0x26: case 0x68: case 0x6D: w.Write((byte)t.Length); break;
+                case 0x26: w.Write((byte)t.Length); break;
                 case 0xF1: w.Write((byte)0); break; // no schema collection
                 default:
                     w.Write((ushort)t.Length);
@@ -458,18 +438,10 @@ namespace SqlServerStandIn
         static void WriteValue(BinaryWriter w, TdsType t, object value)
         {
             bool isNull = value == null || value is DBNull;
-            if (t.Type == 0x26 || t.Type == 0x68 || t.Type == 0x6D)
+            if (t.Type == 0x26)
             {
                 if (!IsFixed(t)) w.Write((byte)(isNull ? 0 : t.Length));
-                if (isNull) return;
-                if (t.Type == 0x6D && t.Length == 4) w.Write(Convert.ToSingle(value));
-                else if (t.Type == 0x6D) w.Write(Convert.ToDouble(value));
-                else
-                {
-                    long n = Convert.ToInt64(value);
-                    byte[] bytes = BitConverter.GetBytes(n);
-                    w.Write(bytes, 0, t.Length);
-                }
+                if (!isNull) w.Write(BitConverter.GetBytes(Convert.ToInt64(value)), 0, t.Length);
                 return;
             }
             byte[] data = isNull ? null : value as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(value));

@@ -19,7 +19,7 @@ namespace SqlServerStandIn
     public class TdsType
     {
         public string Name;
-        public byte Type;       // TDS type: 0x26 INTN, 0x68 BITN, 0x6D FLTN, 0xE7 NVARCHAR, 0xA5 BIGVARBINARY, 0xF1 XML
+        public byte Type;       // TDS type: 0x26 INTN, 0xE7 NVARCHAR, 0xA5 BIGVARBINARY, 0xF1 XML
         public int Length;      // bytes; 0xFFFF for the (max) types sent as PLP
         public bool Nullable = true, Identity;
 
@@ -37,13 +37,10 @@ namespace SqlServerStandIn
                 case "smallint": t.Type = 0x26; t.Length = 2; break;
                 case "int": t.Type = 0x26; t.Length = 4; break;
                 case "bigint": t.Type = 0x26; t.Length = 8; break;
-                case "bit": t.Type = 0x68; t.Length = 1; break;
-                case "real": t.Type = 0x6D; t.Length = 4; break;
-                case "float": t.Type = 0x6D; t.Length = 8; break;
                 case "xml": t.Type = 0xF1; t.Length = 0xFFFF; break;
-                case "binary": case "varbinary": case "image":
+                case "varbinary":
                     t.Type = 0xA5; t.Length = max ? 0xFFFF : n; break;
-                default: // char, varchar, nchar, nvarchar, text, ntext: all sent as nvarchar
+                default: // nvarchar (and the other character types, sent as nvarchar)
                     t.Type = 0xE7; t.Length = max || n > 4000 ? 0xFFFF : n * 2; break;
             }
             return t;
@@ -55,8 +52,7 @@ namespace SqlServerStandIn
             {
                 switch (Type)
                 {
-                    case 0x26: case 0x68: return "INTEGER";
-                    case 0x6D: return "REAL";
+                    case 0x26: return "INTEGER";
                     case 0xA5: return "BLOB";
                     default: return "TEXT COLLATE NOCASE"; // SQL Server's default collation ignores case
                 }
