@@ -125,6 +125,7 @@ namespace Tests.Pc2Pos
                 }
                 finally
                 {
+                    // PosClientBase has no Dispose; any PosClientLan closes the shared listener.
                     new PosClientLan(sale.Port, LanSale.Ip, "000001").Dispose();
                 }
             }

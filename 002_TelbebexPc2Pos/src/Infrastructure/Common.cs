@@ -46,7 +46,7 @@ namespace Telbebex.Pc2Pos.Infrastructure
 
         #endregion
 
-        public static string LogPath = @"Log [TELBEBEX (PC to POS)]\";
+        public static readonly string LogPath = @"Log [TELBEBEX (PC to POS)]\";
 
         /// <summary>
         /// Read as PosClient reads it: the MinimumAmount app setting, or 1000 when it is missing or
