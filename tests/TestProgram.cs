@@ -4,13 +4,24 @@ using System.Reflection;
 namespace Tests
 {
     /// <summary>
-    /// RenmeRen writes its logs beside the entry assembly, which a test domain lacks. Running this empty program in
-    /// the test domain makes the test assembly its entry assembly, as a caller's program is.
+    /// RenmeRen writes its logs beside the entry assembly, which a test domain lacks. Running this program with no
+    /// arguments in the test domain makes the test assembly its entry assembly, as a caller's program is. Given an
+    /// address, it is a caller's program that disposes a LAN client while it waits for a terminal, three times.
     /// </summary>
     public static class TestProgram
     {
-        public static void Main()
+        public static void Main(string[] args)
         {
+            if (args.Length == 0)
+                return;
+            var client = new Telbebex.Pc2Pos.PosClientLan(23390, args[0], "000001");
+            for (var i = 0; i < 3; i++)
+            {
+                client.WaitForPos(0);
+                System.Threading.Thread.Sleep(300);
+                client.Dispose();
+                System.Threading.Thread.Sleep(300);
+            }
         }
 
         public static void EnsureEntryAssembly()

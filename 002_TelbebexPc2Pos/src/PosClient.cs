@@ -982,7 +982,9 @@ namespace Telbebex.Pc2Pos
                         case MessageState.MsgEOT:
                             // An EOT arriving before a result was stored means the terminal ended
                             // the session early. That is reported as "96" after a receipt-list
-                            // rejection, and as "98" otherwise.
+                            // rejection, and as "98" otherwise. Either way the sale is over, so
+                            // the timeout stops.
+                            UnSetTimer();
                             if (State != MessageState.MsgEOT)
                             {
                                 if (ErrorReceived != null)

@@ -113,7 +113,6 @@ namespace Telbebex.Pc2Pos
 
             LogHelper.TxnLog.InfoFormat("Method : WaitForPos called.token:{0} , timeout:{1} , Clients : {2}", token, timeout, clients.Count);
             TimeoutSec = timeout;
-            SetTimer(timeout);
 
             // Both fields stay unset when the constructor returned early, which happens on a short
             // port or an IP not owned by this host.
@@ -122,6 +121,7 @@ namespace Telbebex.Pc2Pos
                 LogHelper.ErrorLog.InfoFormat("Method : WaitForPos . Error occured.token: \"{0}\" message: \"{1}\"", token, "There is no Port specified.");
                 return false;
             }
+            SetTimer(timeout);
             try
             {
                 // Expect a card-swipe frame first. _continueWaiting is reset because an earlier
@@ -234,7 +234,6 @@ namespace Telbebex.Pc2Pos
         {
             LogHelper.TxnLog.InfoFormat("Method : WaitForPos called.timeout:{0}", timeout);
             TimeoutSec = timeout;
-            SetTimer(timeout);
 
             if (ListenPort == 0 || string.IsNullOrEmpty(ServerIpAddress))
             {
@@ -243,6 +242,7 @@ namespace Telbebex.Pc2Pos
                 // it is not configured.
                 throw new Exception(string.Format("There is no ListenPort/ServerIPAddress specified."));
             }
+            SetTimer(timeout);
             try
             {
                 State = MessageState.Msg0x89;
@@ -339,12 +339,13 @@ namespace Telbebex.Pc2Pos
         }
 
         /// <summary>
-        /// Closes the static listener, which affects every instance, and clears _continueWaiting,
-        /// so pending accept and read callbacks return without work.
+        /// Closes the static listener, which affects every instance, clears _continueWaiting, so
+        /// pending accept and read callbacks return without work, and stops the timeout.
         /// </summary>
         public void Dispose()
         {
             CloseSocket();
+            UnSetTimer();
 
             if (_stateObject != null)
             {
@@ -785,19 +786,19 @@ namespace Telbebex.Pc2Pos
         }
 
         /// <summary>
-        /// Any exception from Close is swallowed. _continueWaiting is cleared even when no listener
-        /// exists.
+        /// Any exception from Close is swallowed. _continueWaiting is cleared first, even when no
+        /// listener exists, so the accept that the close completes returns without work.
         /// </summary>
         private void CloseSocket()
         {
             try
             {
+                _continueWaiting = false;
                 if (listener != null)
                 {
                     listener.Close();
                     listener = null;
                 }
-                _continueWaiting = false;
             }
             catch (Exception e)
             {

@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
+using Telbebex.Pc2Pos;
 using Telbebex.Pc2Pos.Infrastructure;
 using Xunit;
 using static Tests.Pc2Pos.PosClientLanTests;
@@ -86,6 +89,64 @@ namespace Tests.Pc2Pos
                 Assert.Equal("14000", sale.Result.PaidAmount);
                 Assert.Equal(Common.GetResponseMessage(ClientLanguage.Persian, "92", Common.MinimumAmount), sale.Result.ResponseDescription);
             }
+        }
+
+        [Fact]
+        public void FinishedSaleBringsNoTimeoutAfterIt()
+        {
+            using (var sale = new LanSale())
+            {
+                Assert.True(sale.Client.WaitForPos(2));
+                sale.Swipe();
+                Assert.True(sale.Client.SendAmount("15000", "1", NoLines(), 2));
+                sale.End();
+                Thread.Sleep(3000);
+
+                Assert.True(sale.Result.IsSuccessful);
+                Assert.Null(sale.Error);
+            }
+        }
+
+        [Fact]
+        public void ClientThatTimedOutServesTheNextSale()
+        {
+            using (var sale = new LanSale())
+            {
+                Assert.True(sale.Client.WaitForPos(1));
+                Assert.True(sale.Ended.WaitOne(5000));
+                Assert.Equal("68", sale.Error.ErrorCode);
+                sale.Error = null;
+                sale.Ended.Reset();
+                Thread.Sleep(1500);
+
+                Assert.True(sale.Client.WaitForPos(0));
+                sale.Swipe();
+                Assert.True(sale.Client.SendAmount("15000", "1", NoLines(), 0));
+                sale.End();
+
+                Assert.Null(sale.Error);
+                Assert.True(sale.Result.IsSuccessful);
+            }
+        }
+
+        [Fact]
+        public void ProgramLivesOnWhenItDisposesAWaitingClient()
+        {
+            // The test host survives an exception on a pool thread; a caller's program does not, so
+            // the program runs apart (see TestProgram.Main).
+            var program = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(TestProgram).Assembly.Location + "\" " + LanSale.Ip) { UseShellExecute = false });
+            Assert.True(program.WaitForExit(20000));
+            Assert.Equal(0, program.ExitCode);
+        }
+
+        [Fact]
+        public void ClientOnAnAddressNotOfThisMachineDoesNotWait()
+        {
+            TestProgram.EnsureEntryAssembly();
+            var client = new PosClientLan(5601, "10.9.8.7", "000042");
+
+            Assert.False(client.WaitForPos("t", 5));
+            Assert.Equal("There is no ListenPort/ServerIPAddress specified.", Assert.Throws<System.Exception>(() => client.WaitForPos(5)).Message);
         }
 
         [Theory]
