@@ -73,21 +73,13 @@ namespace Tests.Pc2Pos
         {
             using (var sale = new LanSale())
             {
-                try
-                {
-                    Assert.True(sale.Client.WaitForPos(1));
-                    Assert.True(sale.Ended.WaitOne(5000));
+                Assert.True(sale.Client.WaitForPos(1));
+                Assert.True(sale.Ended.WaitOne(5000));
 
-                    Assert.Null(sale.ErrorSender);
-                    Assert.Equal("68", sale.Error.ErrorCode);
-                    Assert.Equal("0", sale.Error.AuthorizationId);
-                    Assert.Equal(Common.GetResponseMessage(ClientLanguage.Persian, "68", Common.MinimumAmount), sale.Error.ErrorDescription);
-                }
-                finally
-                {
-                    // The timer repeats every second until the timeout is set to 0.
-                    sale.Client.WaitForPos(0);
-                }
+                Assert.Null(sale.ErrorSender);
+                Assert.Equal("68", sale.Error.ErrorCode);
+                Assert.Equal("0", sale.Error.AuthorizationId);
+                Assert.Equal(Common.GetResponseMessage(ClientLanguage.Persian, "68", Common.MinimumAmount), sale.Error.ErrorDescription);
             }
         }
 
