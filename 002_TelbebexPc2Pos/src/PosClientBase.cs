@@ -34,6 +34,7 @@ namespace Telbebex.Pc2Pos
         {
             try
             {
+                DisposeClient();
                 var client = new PosClient(GetAuthorizationId()) { Language = language };
                 client.PortName = comPort;
                 SetClient(client);
@@ -51,6 +52,7 @@ namespace Telbebex.Pc2Pos
         /// </summary>
         public bool Init(AccountType accountType, ClientLanguage language, int ListenPort, string IP)
         {
+            DisposeClient();
             var client = new PosClientLan(ListenPort, IP, GetAuthorizationId()) { Language = language };
             SetClient(client);
             return client.ListenPort != 0;
@@ -64,6 +66,19 @@ namespace Telbebex.Pc2Pos
         public bool SendAmount(List<string> amount, string authorizationId, List<PrintItemResult> printList, int timeout)
         {
             return _client.SendAmount(amount, authorizationId, printList, timeout);
+        }
+
+        /// <summary>
+        /// A second Init ends the first client, its timer and the shared listener, before the new
+        /// one is made.
+        /// </summary>
+        private void DisposeClient()
+        {
+            if (_client != null)
+            {
+                _client.Dispose();
+                _client = null;
+            }
         }
 
         private void SetClient(IPCPOS client)

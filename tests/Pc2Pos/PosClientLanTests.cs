@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Infrastructure;
 using Telbebex.Pc2Pos;
 using Telbebex.Pc2Pos.Infrastructure;
@@ -105,7 +106,11 @@ namespace Tests.Pc2Pos
                 try
                 {
                     Assert.True(pos.Init(AccountType.Single, ClientLanguage.English, sale.Port, LanSale.Ip));
+                    Assert.True(pos.WaitForPos(1));
+                    // A second Init replaces the first client, whose timeout must not end this sale.
+                    Assert.True(pos.Init(AccountType.Single, ClientLanguage.English, sale.Port, LanSale.Ip));
                     Assert.True(pos.WaitForPos(0));
+                    Thread.Sleep(1500);
                     sale.Swipe();
                     Assert.Equal("000001", sale.Card.AuthorizationId);
 
