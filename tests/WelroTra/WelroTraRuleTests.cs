@@ -24,6 +24,20 @@ namespace Tests.BusinessLayer
             Assert.Equal(1L, clsObjectFactory.Next(clsObject.clsObjectFields.IDMaster, "TypeID = 2"));
         }
 
+        [Fact]
+        public void PersianKeyboardTextIsFoundAndDeletedByFieldAsTyped()
+        {
+            // Keheh (U+06A9) and farsi yeh (U+06CC) are stored as kaf and arabic yeh.
+            const string book = "\u06A9\u062A\u0627\u0628", note = "\u06CC\u0627\u062F\u062F\u0627\u0634\u062A.txt";
+            clsTypeFactory.Insert(new clsType { ID = 1, Name = book });
+            clsObjectFactory.Insert(SqlServerFixture.NewObject(note));
+
+            Assert.Single(clsTypeFactory.GetAllByField(clsType.clsTypeFields.Name, book));
+            Assert.Single(clsObjectFactory.GetAllByFieldDT(clsObject.clsObjectFields.FileName, note).Rows);
+            Assert.True(clsObjectFactory.Delete(clsObject.clsObjectFields.FileName, note));
+            Assert.True(clsTypeFactory.Delete(clsType.clsTypeFields.Name, book));
+        }
+
         public static IEnumerable<object[]> WritesMatchingNoRow()
         {
             yield return new object[] { (Func<bool>)(() => clsTypeFactory.Update(new clsType { ID = 9, Name = "x" })) };

@@ -203,7 +203,7 @@ namespace WelroTra.BusinessLayer.DataLayer
 
 			try {
 				sqlCommand.Parameters.Add(new SqlParameter("@FieldName", fieldName));
-				sqlCommand.Parameters.Add(new SqlParameter("@Value", value));
+				sqlCommand.Parameters.Add(new SqlParameter("@Value", value is string ? ReplaceInvalidCharachters((string)value) : value));
 
 				MainConnection.Open();
 
@@ -228,7 +228,7 @@ namespace WelroTra.BusinessLayer.DataLayer
 
 			try {
 				sqlCommand.Parameters.Add(new SqlParameter("@FieldName", fieldName));
-				sqlCommand.Parameters.Add(new SqlParameter("@Value", value));
+				sqlCommand.Parameters.Add(new SqlParameter("@Value", value is string ? ReplaceInvalidCharachters((string)value) : value));
 
 				MainConnection.Open();
 
@@ -289,7 +289,7 @@ namespace WelroTra.BusinessLayer.DataLayer
 
 			try {
 				sqlCommand.Parameters.Add(new SqlParameter("@FieldName", fieldName));
-				sqlCommand.Parameters.Add(new SqlParameter("@Value", value));
+				sqlCommand.Parameters.Add(new SqlParameter("@Value", value is string ? ReplaceInvalidCharachters((string)value) : value));
 				NumberOfRecordsAffected = sqlCommand.ExecuteNonQuery();
 				sqlCommand.Transaction.Commit();
 			} catch (Exception ex) {
