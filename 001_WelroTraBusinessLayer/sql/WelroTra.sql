@@ -108,11 +108,11 @@ GO
 
 CREATE PROCEDURE dbo.[Object_SelectByField]
 	@FieldName nvarchar(128),
-	@Value sql_variant
+	@Value nvarchar(max)
 AS
 DECLARE @sql nvarchar(max)
 SET @sql = N'SELECT ID, IDMaster, FileName, Size, TypeID, DateModifiedFile, CreatedUser, CreatedTime, ModifiedUser, ModifiedTime, TableState, Komaki FROM dbo.[Object] WHERE ' + QUOTENAME(@FieldName) + N' = @Value'
-EXEC sp_executesql @sql, N'@Value sql_variant', @Value
+EXEC sp_executesql @sql, N'@Value nvarchar(max)', @Value
 GO
 
 CREATE PROCEDURE dbo.[Object_DeleteByPrimaryKey]
@@ -124,11 +124,11 @@ GO
 
 CREATE PROCEDURE dbo.[Object_DeleteByField]
 	@FieldName nvarchar(128),
-	@Value sql_variant
+	@Value nvarchar(max)
 AS
 DECLARE @sql nvarchar(max)
 SET @sql = N'DELETE FROM dbo.[Object] WHERE ' + QUOTENAME(@FieldName) + N' = @Value'
-EXEC sp_executesql @sql, N'@Value sql_variant', @Value
+EXEC sp_executesql @sql, N'@Value nvarchar(max)', @Value
 GO
 
 CREATE PROCEDURE dbo.[Object_NextByField]

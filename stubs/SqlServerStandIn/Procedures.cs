@@ -3,6 +3,7 @@
 // does, with the values bound as parameters and the caller's where and sort text put in as text.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
@@ -89,10 +90,14 @@ namespace SqlServerStandIn
                     throw new SqlFault(201, "Procedure or function '" + _name + "' expects parameter '@" + n + "', which was not supplied.");
         }
 
-        // @FieldName names the column (QUOTENAME in the schema); @Value is compared as a parameter.
+        // @FieldName names the column (QUOTENAME in the schema); @Value is compared as a parameter, as text where
+        // the procedure declares it nvarchar (SQL Server converts it; the column's affinity converts it back here).
         TdsType Field(Table t)
         {
             Need(_name.EndsWith("NextByField") ? new[] { "FieldName" } : new[] { "FieldName", "Value" });
+            Param value;
+            if (_server.ValueAsText.Contains(_name) && _params.TryGetValue("Value", out value) && value.Value != null)
+                value.Value = Convert.ToString(value.Value, CultureInfo.InvariantCulture);
             string name = Text("FieldName");
             TdsType column = t.Columns.FirstOrDefault(c => c.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (column == null) throw new SqlFault(207, "Invalid column name '" + name + "'.");

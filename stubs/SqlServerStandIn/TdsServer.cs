@@ -2,7 +2,8 @@
 // real thing. It listens on 127.0.0.1, speaks as much TDS 7.4 as Mono's managed System.Data.SqlClient needs
 // (Session.cs) and keeps the data in a temporary SQLite database (Mono.Data.Sqlite). The tables come from the
 // CREATE TABLE statements of the schema file, the procedures it may call from its CREATE PROCEDURE names;
-// each procedure is carried out from its name (<Table>_<Op>) and the table's columns (Procedures.cs).
+// each procedure is carried out from its name (<Table>_<Op>) and the table's columns (Procedures.cs), with a
+// @Value that the procedure declares as nvarchar taken as text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -76,6 +77,7 @@ namespace SqlServerStandIn
         readonly List<Session> _sessions = new List<Session>();
         internal readonly Dictionary<string, Table> Tables = new Dictionary<string, Table>(StringComparer.OrdinalIgnoreCase);
         internal readonly HashSet<string> Procedures = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        internal readonly HashSet<string> ValueAsText = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public TdsServer(int port, string schemaPath)
         {
@@ -173,7 +175,11 @@ namespace SqlServerStandIn
                 if (!CreateProc.IsMatch(batch))
                     foreach (Match m in CreateTable.Matches(batch))
                         ReadTable(m.Groups[1].Value, batch.Substring(m.Index + m.Length));
-                foreach (Match p in CreateProc.Matches(batch)) Procedures.Add(p.Groups[1].Value);
+                foreach (Match p in CreateProc.Matches(batch))
+                {
+                    Procedures.Add(p.Groups[1].Value);
+                    if (Regex.IsMatch(batch, @"@Value\s+nvarchar", RegexOptions.IgnoreCase)) ValueAsText.Add(p.Groups[1].Value);
+                }
             }
         }
 
