@@ -443,11 +443,11 @@ namespace Telbebex.Pc2Pos
         /// <summary>
         /// The tick runs on a thread-pool thread. It closes the port first and then reports code
         /// "68" with a null sender. Transaction is null if no card was swiped, so "0" is sent for
-        /// both ids in that case.
+        /// both ids in that case. A tick that runs after UnSetTimer does nothing.
         /// </summary>
         private void OnTimedEvent(Object source, System.Timers.ElapsedEventArgs e)
         {
-            if (TimeoutSec == 0)
+            if (TimeoutSec == 0 || !TimeoutTimer.Enabled)
                 return;
 
             Dispose();

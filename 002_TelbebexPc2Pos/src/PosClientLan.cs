@@ -129,9 +129,7 @@ namespace Telbebex.Pc2Pos
                 // without doing anything.
                 State = MessageState.Msg0x89;
                 _continueWaiting = true;
-                ContinueListening(token);
-
-                return true;
+                return ContinueListening(token);
             }
             catch (Exception e)
             {
@@ -248,9 +246,7 @@ namespace Telbebex.Pc2Pos
                 State = MessageState.Msg0x89;
                 _continueWaiting = true;
                 StartListening();
-                ContinueListening(null);
-
-                return true;
+                return ContinueListening(null);
             }
             catch (Exception e)
             {
@@ -340,7 +336,8 @@ namespace Telbebex.Pc2Pos
 
         /// <summary>
         /// Closes the static listener, which affects every instance, clears _continueWaiting, so
-        /// pending accept and read callbacks return without work, and stops the timeout.
+        /// this client's pending accept and read callbacks return without work, and stops the
+        /// timeout. Another client's pending accept then ends in an error and starts no new one.
         /// </summary>
         public void Dispose()
         {
@@ -994,13 +991,28 @@ namespace Telbebex.Pc2Pos
 
         /// <summary>
         /// Starts exactly one accept. Each later accept is started only after a read returns zero
-        /// bytes or after an accept error.
+        /// bytes or after an accept error. None is started, and false is returned, once this client
+        /// has stopped waiting or the listener has been closed or dropped, by this client or another.
         /// </summary>
-        private void ContinueListening(string token)
+        private bool ContinueListening(string token)
         {
             LogHelper.TxnLog.InfoFormat("Method : ContinueListening : Token: \"{0}\"", token);
-            var ar = new TempAsyncResult { Token = token, Socket = listener };
-            listener.BeginAccept(AcceptCallback, ar);
+            var socket = listener;
+            if (!_continueWaiting || socket == null)
+            {
+                return false;
+            }
+            var ar = new TempAsyncResult { Token = token, Socket = socket };
+            try
+            {
+                socket.BeginAccept(AcceptCallback, ar);
+            }
+            catch (Exception e)
+            {
+                LogHelper.ErrorLog.InfoFormat("Method : ContinueListening : Error occured .Exception: \"{0}\"", e.Message);
+                return false;
+            }
+            return true;
         }
 
         /// <summary>
@@ -1272,8 +1284,8 @@ namespace Telbebex.Pc2Pos
         private void OnTimedEventLan(Object source, ElapsedEventArgs e)
         {
             // A zero TimeoutSec suppresses the timeout report even if the timer is still running
-            // from an earlier non-zero value.
-            if (TimeoutSec == 0)
+            // from an earlier non-zero value. A tick that runs after UnSetTimer does nothing.
+            if (TimeoutSec == 0 || !TimeoutTimer.Enabled)
             {
                 return;
             }
