@@ -129,12 +129,14 @@ namespace Tests.Pc2Pos
             }
         }
 
-        [Fact]
-        public void ProgramLivesOnWhenItDisposesAWaitingClient()
+        [Theory]
+        [InlineData("")]
+        [InlineData(" tills")]
+        public void ProgramLivesOnWhenItDisposesAWaitingClient(string scenario)
         {
             // The test host survives an exception on a pool thread; a caller's program does not, so
             // the program runs apart (see TestProgram.Main).
-            var program = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(TestProgram).Assembly.Location + "\" " + LanSale.Ip) { UseShellExecute = false });
+            var program = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(TestProgram).Assembly.Location + "\" " + LanSale.Ip + scenario) { UseShellExecute = false });
             Assert.True(program.WaitForExit(20000));
             Assert.Equal(0, program.ExitCode);
         }
