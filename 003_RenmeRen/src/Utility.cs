@@ -7,7 +7,8 @@ namespace RenmeRen
     {
         /// <summary>
         /// Strips the last backslash-separated segment and ensures that directory exists. Replace
-        /// removes every occurrence of that segment, not only the trailing one.
+        /// removes every occurrence of that segment, not only the trailing one. A path with no
+        /// backslash has no folder part, so nothing is created for it.
         /// </summary>
         public static bool CreateDirectory(string Path)
         {
@@ -15,6 +16,8 @@ namespace RenmeRen
             try
             {
                 var parts = Path.Split('\\');
+                if (parts.Length == 1)
+                    return true;
                 Path = Path.Replace("\\" + parts[parts.Length - 1], "");
                 if (!System.IO.Directory.Exists(Path))
                 {

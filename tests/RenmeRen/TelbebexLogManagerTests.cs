@@ -72,6 +72,15 @@ namespace Tests.RenmeRen
         }
 
         [Fact]
+        public void FileNameWithoutABackslashIsWrittenAsAFile()
+        {
+            var file = Path.Combine(_folder, "Plain.log");
+
+            Assert.True(Utility.CreateEditFile(file, "Sale 1"));
+            Assert.Equal("Sale 1" + Environment.NewLine, File.ReadAllText(file));
+        }
+
+        [Fact]
         public void DebugLoggerWithoutAppenderThrows()
         {
             var logger = FactoryProducer.getFactory(LogType.Debug);
