@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.SqlClient;
 using WelroTra.BusinessLayer;
 using WelroTra.PartialBusiness;
@@ -73,6 +74,39 @@ namespace Tests.BusinessLayer
             file.Size = "2 KB";
             Assert.ThrowsAny<Exception>(() => clsReminderFactory.Update(file, new clsBinaryFiles { BinaryID = file.ID }));
             Assert.Equal("12 KB", clsObjectFactory.GetByPrimaryKey(new clsObjectKeys(file.ID)).Size);
+        }
+
+        // The data objects are internal: the factories each hold one and never dispose it, so these cases make their own.
+        private static object DataObject(string name)
+        {
+            return Activator.CreateInstance(typeof(clsType).Assembly.GetType("WelroTra.BusinessLayer.DataLayer." + name), true);
+        }
+
+        [Fact]
+        public void DisposingDataObjectsOneAfterAnotherLeavesTheFactoriesTheirConnection()
+        {
+            var first = (IDisposable)DataObject("clsTypeSql");
+            var second = (IDisposable)DataObject("clsTypeSql");
+            first.Dispose();
+            second.Dispose();
+
+            Assert.True(clsTypeFactory.Insert(new clsType { ID = 1, Name = "pdf" }));
+            Assert.Single(clsTypeFactory.GetAll());
+        }
+
+        [Fact]
+        public void MissingXmlKeyLeavesTheCallersCommandReady()
+        {
+            object xmlFiles = DataObject("clsXmlFilesSql");
+            var select = xmlFiles.GetType().GetMethod("SelectByPrimaryKey", new[] { typeof(clsXmlFilesKeys), typeof(SqlCommand) });
+            using (var connection = new SqlConnection(ConfigurationManager.ConnectionStrings["WelroTra"].ConnectionString))
+            {
+                connection.Open();
+                var command = new SqlCommand { Connection = connection, Transaction = connection.BeginTransaction() };
+
+                Assert.Null(select.Invoke(xmlFiles, new object[] { new clsXmlFilesKeys(9), command }));
+                Assert.Null(select.Invoke(xmlFiles, new object[] { new clsXmlFilesKeys(9), command }));
+            }
         }
 
         public static IEnumerable<object[]> MissingKeys()

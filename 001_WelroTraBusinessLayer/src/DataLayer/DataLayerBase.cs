@@ -8,12 +8,14 @@ namespace WelroTra.BusinessLayer.DataLayer
 {
     /// <summary>
     /// Every instance shares one static connection, and each constructor replaces it with a new
-    /// one. MainConnection is therefore the connection made by the latest instance.
+    /// one. MainConnection is therefore the connection made by the latest instance. The count
+    /// of live instances lets the last one to be disposed release it.
     /// </summary>
     internal abstract class DataLayerBase : IDisposable
     {
         //variables
         static SqlConnection _mainConnection;
+        static int _liveInstances;
         bool _isDisposed;
 
         #region constructor
@@ -58,6 +60,7 @@ namespace WelroTra.BusinessLayer.DataLayer
             ConnectionStringSettings setting = ConfigurationManager.ConnectionStrings["WelroTra"];
             _mainConnection.ConnectionString = setting != null ? setting.ConnectionString : "Data Source=203.0.113.50\\Sql;Initial Catalog=WelroTra;User ID=appuser;Password=YOUR_PASSWORD";
             _isDisposed = false;
+            System.Threading.Interlocked.Increment(ref _liveInstances);
         }
 
         #region IDisposable Implementation
@@ -68,14 +71,15 @@ namespace WelroTra.BusinessLayer.DataLayer
         }
 
         /// <summary>
-        /// Disposing any instance disposes and nulls the shared connection, so MainConnection stays
-        /// null until another instance is constructed.
+        /// Disposing the last live instance disposes and nulls the shared connection, so
+        /// MainConnection stays null until another instance is constructed. The others leave it to
+        /// the instances still in use.
         /// </summary>
         protected virtual void Dispose(bool bIsDisposing)
         {
             if (!_isDisposed)
             {
-                if (bIsDisposing)
+                if (System.Threading.Interlocked.Decrement(ref _liveInstances) == 0 && bIsDisposing)
                 {
                     _mainConnection.Dispose();
                     _mainConnection = null;

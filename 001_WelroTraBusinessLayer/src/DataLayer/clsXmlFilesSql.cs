@@ -260,6 +260,7 @@ namespace WelroTra.BusinessLayer.DataLayer
 					return businessObject;
 				}
 
+				reader.Close();
 				return null;
 			} catch (Exception ex) {
 				throw ex;
