@@ -55,7 +55,7 @@ namespace Telbebex.Pc2Pos
                 }
                 catch (Exception exp)
                 {
-                    throw new Exception(string.Format("Wrong COM port. Exception : \"{0}\" ", exp.InnerException));
+                    throw new Exception(string.Format("Wrong COM port. Exception : \"{0}\" ", exp.Message), exp);
                 }
             }
         }
@@ -160,14 +160,14 @@ namespace Telbebex.Pc2Pos
         {
             LogHelper.TxnLog.InfoFormat("Method : WaitForPos called.timeout:{0}", timeout);
             TimeoutSec = timeout;
-            // The timer is armed before the port check. A throw on a missing port therefore still
-            // leaves a running timer when timeout is non-zero.
-            SetTimer(timeout);
+            // The timer is armed after the port check, so a throw on a missing port leaves no
+            // running timer.
             if (Port == null)
             {
                 LogHelper.ErrorLog.InfoFormat("Method : WaitForPos . Error occured. message: \"{0}\"", "There is no Port specified for client.");
                 throw new IOException(string.Format("There is no Port specified for client."));
             }
+            SetTimer(timeout);
 
             try
             {
@@ -236,14 +236,14 @@ namespace Telbebex.Pc2Pos
                 // Check "authorizationId" Validation
                 if (authorizationId != this.Transaction.AuthorizationId)
                 {
-                    // The mismatch returns false only when a handler is attached. With no
-                    // ErrorReceived subscriber, execution continues and the frame is sent.
+                    // The mismatch returns false, and is reported as "01" when a handler is
+                    // attached.
                     if (ErrorReceived != null)
                     {
                         ErrorReceived(this, new ErrorReceivedEventArgs(this.Transaction.AuthorizationId, "01", Common.GetResponseMessage(Language, "01", _MinimumAmount), this.Transaction.TerminalId));
                         LogHelper.TxnLog.InfoFormat("Method : SendAmount (ErrorReceived)- amount: \"{0}\",{1}authorizationId : \"{2}\",{3}Transaction.AuthorizationId : \"{4}\",{5}ResponseCode : \"{6}\",{7}ResponseMsg : \"{8}\"", amount, Environment.NewLine, authorizationId, Environment.NewLine, Transaction.AuthorizationId, Environment.NewLine, "01", Environment.NewLine, Common.GetResponseMessage(Language, "01", _MinimumAmount));
-                        return false;
                     }
+                    return false;
                 }
 
                 // Check "amount" Validation
@@ -253,8 +253,8 @@ namespace Telbebex.Pc2Pos
                     {
                         ErrorReceived(this, new ErrorReceivedEventArgs(Transaction.AuthorizationId, "02", Common.GetResponseMessage(Language, "02", _MinimumAmount), this.Transaction.TerminalId));
                         LogHelper.TxnLog.InfoFormat("Method : SendAmount amount is null");
-                        return false;
                     }
+                    return false;
                 }
 
                 // More than one comma-separated value marks a shared (split) payment.
@@ -289,8 +289,8 @@ namespace Telbebex.Pc2Pos
 
         /// <summary>
         /// The last list element must be the total of the others. Because the sum includes that
-        /// total, half the sum must equal it. Example: 300, 700, 1000 gives a sum of 2000, and 2000
-        /// / 2 = 1000, which passes. Non-numeric or overflowing values show a message box and
+        /// total, the sum must be twice it. Example: 300, 700, 1000 gives a sum of 2000, and 2 *
+        /// 1000 = 2000, which passes. Non-numeric or overflowing values show a message box and
         /// return false.
         /// </summary>
         public bool SendAmount(List<string> amount, string authorizationId, List<PrintItemResult> printList, int timeout)
@@ -302,9 +302,8 @@ namespace Telbebex.Pc2Pos
                 {
                     int sum = 0;
                     amount.ForEach(x => sum += int.Parse(x));
-                    // Integer division drops the remainder, so an odd sum is compared after
-                    // rounding down.
-                    if ((sum / 2) != int.Parse(amount[amount.Count - 1]))
+                    // Compared with twice the total, so an odd sum, one off, does not pass.
+                    if (sum != 2 * int.Parse(amount[amount.Count - 1]))
                     {
                         MessageBox.Show("Sum value is wrong");
                         return false;
@@ -757,6 +756,7 @@ namespace Telbebex.Pc2Pos
             catch (Exception exp)
             {
                 LogHelper.ErrorLog.InfoFormat("Method : SendMessage0x91 : Error occured in Writing port. Txn Guid: \"{0}\",{1}message: \"{2}\"", Transaction.TransactionUniqueId, Environment.NewLine, exp.InnerException);
+                throw;
             }
         }
 
@@ -823,9 +823,8 @@ namespace Telbebex.Pc2Pos
                     Transaction.TraceNumber = traceNumber;
                     Transaction.SerialId = serialId;
                     Transaction.TerminalId = terminalId;
-                    // The "hh" format is a 12-hour clock with no AM/PM marker, so 14:05 is written
-                    // as 02:05.
-                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd hh:mm:ss");
+                    // The "HH" format is the 24-hour clock, so 14:05 stays 14:05.
+                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd HH:mm:ss");
                     LogHelper.DebugLog.InfoFormat("ReceiveMessage0x92 After Call, Txn Guid: \"{0}\",{1}PAN: \"{2}\",{3}AuthorizationId: \"{4}\"{5}RawData: \"{6}\"", Transaction.TransactionUniqueId, Environment.NewLine, pan.GetMasked(), Environment.NewLine, Transaction.AuthorizationId, Environment.NewLine, msg.hexString());
                     LogHelper.TxnLog.InfoFormat("Message0x92 Received. Txn Guid: \"{0}\",{1}message : \"{2}\",{3}PaidAmount: \"{4}\",{5}PAN: \"{6}\",{7}ResponseCode: \"{8}\",{9}ResponseMsg: \"{10}\",{11}TraceNumber: \"{12}\",{13}SerialId: \"{14}\",{15}TerminalId: \"{16}\"", Transaction.TransactionUniqueId, Environment.NewLine, msg.hexString(), Environment.NewLine, Transaction.PaidAmount, Environment.NewLine, pan.GetMasked(), Environment.NewLine, ResponseCode, Environment.NewLine, CardHolderMsg, Environment.NewLine, Transaction.TraceNumber, Environment.NewLine, Transaction.SerialId, Environment.NewLine, Transaction.TerminalId);
                 }
@@ -982,8 +981,8 @@ namespace Telbebex.Pc2Pos
                         case MessageState.MsgEOT:
                             // An EOT arriving before a result was stored means the terminal ended
                             // the session early. That is reported as "96" after a receipt-list
-                            // rejection, and as "98" otherwise. Either way the sale is over, so
-                            // the timeout stops.
+                            // rejection, and as "98" otherwise, with "0" for both ids when no
+                            // swipe came first. Either way the sale is over, so the timeout stops.
                             UnSetTimer();
                             if (State != MessageState.MsgEOT)
                             {
@@ -997,8 +996,8 @@ namespace Telbebex.Pc2Pos
                                     }
                                     else
                                     {
-                                        ErrorReceived(this, new ErrorReceivedEventArgs(Transaction.AuthorizationId, "98", Common.GetResponseMessage(Language, "98", _MinimumAmount),
-                                            Transaction.TerminalId));
+                                        ErrorReceived(this, new ErrorReceivedEventArgs(Transaction == null ? "0" : Transaction.AuthorizationId, "98", Common.GetResponseMessage(Language, "98", _MinimumAmount),
+                                            Transaction == null ? "0" : Transaction.TerminalId));
                                     }
                                     if (Transaction != null)
                                     {

@@ -124,10 +124,12 @@ namespace Telbebex.Pc2Pos
             SetTimer(timeout);
             try
             {
-                // Expect a card-swipe frame first. _continueWaiting is reset because an earlier
-                // EOT or CloseSocket may have cleared it, and while it is false the callbacks exit
-                // without doing anything.
+                // Expect a card-swipe frame first. The listener is (re)bound, and _continueWaiting
+                // is reset, because an earlier EOT, timeout or CloseSocket may have closed the one
+                // and cleared the other, and while it is false the callbacks exit without doing
+                // anything.
                 State = MessageState.Msg0x89;
+                StartListening();
                 _continueWaiting = true;
                 return ContinueListening(token);
             }
@@ -221,7 +223,10 @@ namespace Telbebex.Pc2Pos
             }
             currentStateObject.WorkSocket.Close();
             currentStateObject.WorkSocket = null;
-            clients.Remove(token);
+            lock (clients)
+            {
+                clients.Remove(token);
+            }
         }
 
         /// <summary>
@@ -684,6 +689,7 @@ namespace Telbebex.Pc2Pos
             catch (Exception e)
             {
                 LogHelper.ErrorLog.InfoFormat("Method : SendMessage0x91 : Error occured in Writing port. Txn Guid: \"{0}\",{1}message: \"{2}\"", Transaction.TransactionUniqueId, Environment.NewLine, e.InnerException);
+                throw;
             }
         }
 
@@ -748,8 +754,8 @@ namespace Telbebex.Pc2Pos
                     Transaction.SerialId = serialId;
                     Transaction.TerminalId = terminalId;
                     // Uses the Transaction's creation time, which is the moment the swipe was
-                    // accepted, not the time the result arrived. "hh" is the 12-hour clock.
-                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd hh:mm:ss");
+                    // accepted, not the time the result arrived. "HH" is the 24-hour clock.
+                    Transaction.TxnDate = Transaction.CreatedDateTime.ToString("yyyy/MM/dd HH:mm:ss");
                     LogHelper.DebugLog.InfoFormat("ReceiveMessage0x92 After Call, Txn Guid: \"{0}\",{1}PAN: \"{2}\",{3}AuthorizationId: \"{4}\"{5}RawData: \"{6}\"",
                         Transaction.TransactionUniqueId, Environment.NewLine, Utility.GetMasked(pan), Environment.NewLine, Transaction.AuthorizationId, Environment.NewLine, Utility.hexString(msg));
 
@@ -847,9 +853,9 @@ namespace Telbebex.Pc2Pos
 
         /// <summary>
         /// Every entry but the last is a share, and the last must equal the sum of the shares.
-        /// Because the check uses all entries, sum/2 == last. For example, 300+200+500 = 1000,
-        /// 1000/2 = 500 passes. Integer division lets an odd total pass too: 301+200+500 = 1001,
-        /// 1001/2 = 500. A single entry is accepted without parsing.
+        /// Because the check uses all entries, sum == 2 * last. For example, 300+200+500 = 1000,
+        /// 2 * 500 = 1000 passes, and 301+200+500 = 1001 does not. A single entry is accepted
+        /// without parsing.
         /// </summary>
         private bool SendAmountInitialization(List<string> amount, out string amn)
         {
@@ -865,7 +871,7 @@ namespace Telbebex.Pc2Pos
                         // below turns that into a rejection.
                         sum += int.Parse(x);
                     });
-                    if ((sum / 2) != int.Parse(amount[amount.Count - 1]))
+                    if (sum != 2 * int.Parse(amount[amount.Count - 1]))
                     {
                         return false;
                     }
@@ -883,11 +889,11 @@ namespace Telbebex.Pc2Pos
         {
             authorizationId = authorizationId.PadLeft(6, '0');
             LogHelper.TxnLog.InfoFormat("SendAmount. amount : {0}, authorizationId : {1}", amount, authorizationId);
-            // An empty amount is only reported as error "02" when someone is subscribed. With no
-            // subscriber, execution falls through and the empty amount is stored as ReqAmount.
-            if (string.IsNullOrEmpty(amount) && errorReceived != null)
+            // An empty amount is refused, and reported as error "02" when someone is subscribed.
+            if (string.IsNullOrEmpty(amount))
             {
-                errorReceived(this, new ErrorReceivedEventArgs(Transaction.AuthorizationId, "02", Common.GetResponseMessage(Language, "02", Common.MinimumAmount), Transaction.TerminalId));
+                if (errorReceived != null)
+                    errorReceived(this, new ErrorReceivedEventArgs(Transaction.AuthorizationId, "02", Common.GetResponseMessage(Language, "02", Common.MinimumAmount), Transaction.TerminalId));
                 LogHelper.TxnLog.InfoFormat("Method : SendAmount amount is null");
                 return false;
             }
@@ -945,8 +951,8 @@ namespace Telbebex.Pc2Pos
 
         /// <summary>
         /// Keeps the existing static listener when its bound address still matches ServerIpAddress.
-        /// Otherwise it closes the listener and binds a new one. A failed bind returns false and
-        /// leaves listener holding an unbound socket.
+        /// Otherwise it closes the listener and binds a new one. A failed bind closes that socket,
+        /// leaves no listener, so the next call binds again, and returns false.
         /// </summary>
         public bool StartListening()
         {
@@ -983,6 +989,8 @@ namespace Telbebex.Pc2Pos
                 {
 
                     LogHelper.ErrorLog.InfoFormat("Method : StartListenings Error occured : {0}", e.Message);
+                    listener.Close();
+                    listener = null;
                     return false;
                 }
             }
@@ -1110,15 +1118,15 @@ namespace Telbebex.Pc2Pos
             try
             {
                 LogHelper.DebugLog.InfoFormat("Method : DataReceivedHandler.{0}RawMsg: \"{1}\"", Environment.NewLine, Utility.hexString(state.Buffer));
-                // The receive is rearmed before this chunk is processed, so the next chunk can
-                // arrive while this one is still being handled. After EOT nothing more is read.
+                // This chunk is copied out of the buffer, then the receive is rearmed before it is
+                // processed, so the next chunk can arrive while this one is still being handled.
+                // After EOT nothing more is read.
+                var msgRecd = new byte[bytesRead];
+                Array.Copy(state.Buffer, msgRecd, bytesRead);
                 if (state.Buffer[0] != 0x04)
                 {
                     state.WorkSocket.BeginReceive(state.Buffer, 0, 1024, SocketFlags.None, ReadCallback, state);
                 }
-
-                var msgRecd = new byte[bytesRead];
-                Array.Copy(state.Buffer, msgRecd, bytesRead);
 
                 if (bytesRead == 1)
                 {
@@ -1139,7 +1147,8 @@ namespace Telbebex.Pc2Pos
                         case MessageState.MsgEOT:
                             // Dispose closes the listener and this socket. EOT is only treated as
                             // success when a valid result frame has already set State to MsgEOT.
-                            // Otherwise it reports "96" after a receipt-limit rejection, or "98".
+                            // Otherwise it reports "96" after a receipt-limit rejection, or "98",
+                            // with "0" for both ids when no swipe came first.
                             _continueWaiting = false;
                             Dispose();
                             if (State != MessageState.MsgEOT)
@@ -1155,8 +1164,8 @@ namespace Telbebex.Pc2Pos
                                     }
                                     else
                                     {
-                                        errorReceived(this, new ErrorReceivedEventArgs(Transaction.AuthorizationId, "98",
-                                            Common.GetResponseMessage(Language, "98", Common.MinimumAmount), Transaction.TerminalId));
+                                        errorReceived(this, new ErrorReceivedEventArgs(Transaction == null ? "0" : Transaction.AuthorizationId, "98",
+                                            Common.GetResponseMessage(Language, "98", Common.MinimumAmount), Transaction == null ? "0" : Transaction.TerminalId));
                                     }
 
                                     if (Transaction != null)

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using PosTerminalStandIn;
 using Telbebex.Pc2Pos;
 using Telbebex.Pc2Pos.Infrastructure;
 using Xunit;
@@ -126,6 +127,73 @@ namespace Tests.Pc2Pos
 
                 Assert.Null(sale.Error);
                 Assert.True(sale.Result.IsSuccessful);
+            }
+        }
+
+        [Fact]
+        public void TokenClientServesTheNextSaleAfterAnEot()
+        {
+            using (var sale = new LanSale())
+            {
+                Assert.True(sale.Client.WaitForPos("till-1", 0));
+                sale.Swipe();
+                Assert.True(sale.Client.SendAmount("till-1", "15000", "1", NoLines(), 0));
+                sale.End();
+                sale.Result = null;
+                sale.Swiped.Reset();
+                sale.Ended.Reset();
+                sale.Terminal = new PosTerminal(LanSale.Ip, sale.Port, "6037991234567890", "12345678") { WaitMilliseconds = 1500 };
+
+                Assert.True(sale.Client.WaitForPos("till-1", 0));
+                sale.Swipe();
+                Assert.True(sale.Client.SendAmount("till-1", "16000", "1", NoLines(), 0));
+                sale.End();
+
+                Assert.Null(sale.Error);
+                Assert.Equal("16000", sale.Result.PaidAmount);
+            }
+        }
+
+        [Fact]
+        public void EmptyAmountIsRefusedWithNoErrorSubscriber()
+        {
+            using (var sale = new LanSale())
+            {
+                sale.Client.ErrorReceived -= sale.OnError;
+                Assert.True(sale.Client.WaitForPos(0));
+                sale.Swipe();
+
+                Assert.False(sale.Client.SendAmount("", "1", NoLines(), 0));
+                Assert.True(sale.Terminal.Wait(10000));
+                Assert.Null(sale.Terminal.AmountFrame);
+            }
+        }
+
+        [Fact]
+        public void AfternoonSaleIsDatedOnTheTwentyFourHourClock()
+        {
+            // A zone where it is now 14:xx, so that a 12-hour clock would show 02.
+            var hours = 14 - System.DateTime.UtcNow.Hour;
+            var zone = System.Environment.GetEnvironmentVariable("TZ");
+            System.Environment.SetEnvironmentVariable("TZ", "Etc/GMT" + (hours > 0 ? "-" : "+") + System.Math.Abs(hours));
+            System.TimeZoneInfo.ClearCachedData();
+            try
+            {
+                using (var sale = new LanSale())
+                {
+                    Assert.True(sale.Client.WaitForPos(0));
+                    sale.Swipe();
+                    Assert.True(sale.Client.SendAmount("15000", "1", NoLines(), 0));
+                    sale.End();
+
+                    var dated = System.DateTime.ParseExact(sale.Result.TxnDate, "yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                    Assert.InRange(System.DateTime.Now - dated, System.TimeSpan.Zero, System.TimeSpan.FromMinutes(1));
+                }
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("TZ", zone);
+                System.TimeZoneInfo.ClearCachedData();
             }
         }
 
