@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests.Pc2Pos
 {
     /// <summary>
-    /// Jobs P1-P6 and L2 as a caller runs them, against the terminal stand-in over loopback. The test
+    /// Sales and their logs as a caller runs them, against the terminal stand-in over loopback. The test
     /// command runs in a private network namespace, where the machine's own address is 127.0.0.1.
     /// </summary>
     public class PosClientLanTests
@@ -26,7 +26,7 @@ namespace Tests.Pc2Pos
         }
 
         [Fact]
-        public void P1_SaleOverLan()
+        public void SaleOverLan()
         {
             using (var sale = new LanSale())
             {
@@ -52,7 +52,7 @@ namespace Tests.Pc2Pos
         }
 
         [Fact]
-        public void P2_SaleOverLanByToken()
+        public void SaleOverLanByToken()
         {
             using (var sale = new LanSale())
             {
@@ -70,7 +70,7 @@ namespace Tests.Pc2Pos
         }
 
         [Fact]
-        public void P3_TimeoutIsReportedAs68()
+        public void TimeoutIsReportedAs68()
         {
             using (var sale = new LanSale())
             {
@@ -85,7 +85,7 @@ namespace Tests.Pc2Pos
         }
 
         [Fact]
-        public void P4_SerialClientOnlyTakesAPortTheSystemHas()
+        public void SerialClientOnlyTakesAPortTheSystemHas()
         {
             var client = new PosClient("000001");
 
@@ -95,7 +95,7 @@ namespace Tests.Pc2Pos
         }
 
         [Fact]
-        public void P5_SaleThroughTheComFace()
+        public void SaleThroughTheComFace()
         {
             using (var sale = new LanSale(withClient: false))
             {
@@ -131,7 +131,7 @@ namespace Tests.Pc2Pos
         [Theory]
         [InlineData(ClientLanguage.Persian)]
         [InlineData(ClientLanguage.English)]
-        public void P6_LanguagePicksTheDescription(ClientLanguage language)
+        public void LanguagePicksTheDescription(ClientLanguage language)
         {
             using (var sale = new LanSale())
             {
@@ -147,7 +147,7 @@ namespace Tests.Pc2Pos
         }
 
         [Fact]
-        public void L2_LogsGoToTheAppendersOfRenmeRensConfig()
+        public void LogsGoToTheAppendersOfRenmeRensConfig()
         {
             TestProgram.EnsureEntryAssembly();
             var marker = System.Guid.NewGuid().ToString("N");

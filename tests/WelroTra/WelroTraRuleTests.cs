@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.BusinessLayer
 {
-    /// <summary>The rules and error paths jobs B1-B5 rest on.</summary>
+    /// <summary>The rules and error paths the factories and clsReminderFactory rest on.</summary>
     [Collection("WelroTra")]
     public class WelroTraRuleTests
     {

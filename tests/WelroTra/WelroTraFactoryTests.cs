@@ -7,17 +7,17 @@ using Xunit;
 
 namespace Tests.BusinessLayer
 {
-    /// <summary>Jobs B1-B6 as a caller runs them, against the SQL Server stand-in.</summary>
+    /// <summary>The factories and clsReminderFactory as a caller uses them, against the SQL Server stand-in.</summary>
     [Collection("WelroTra")]
-    public class WelroTraJobTests
+    public class WelroTraFactoryTests
     {
-        public WelroTraJobTests()
+        public WelroTraFactoryTests()
         {
             SqlServerFixture.Clean();
         }
 
         [Fact]
-        public void B1_Types()
+        public void TypeFactoryWritesReadsAndDeletes()
         {
             Assert.True(clsTypeFactory.Insert(new clsType { ID = 1, Name = "pdf" }));
             Assert.True(clsTypeFactory.Insert(new clsType { ID = 2, Name = "doc" }));
@@ -44,7 +44,7 @@ namespace Tests.BusinessLayer
         }
 
         [Fact]
-        public void B2_FileMetadataRows()
+        public void ObjectFactoryWritesReadsAndDeletes()
         {
             clsObject a = SqlServerFixture.NewObject(" \u06A9\u06CC.pdf "), b = SqlServerFixture.NewObject("b.doc");
             Assert.True(clsObjectFactory.Insert(a));
@@ -81,7 +81,7 @@ namespace Tests.BusinessLayer
         }
 
         [Fact]
-        public void B3_FileContents()
+        public void BinaryFilesFactoryWritesReadsAndDeletes()
         {
             // 100 KB of contents spans many TDS packets each way.
             byte[] big = Enumerable.Range(0, 100000).Select(i => (byte)(i * 7)).ToArray();
@@ -111,7 +111,7 @@ namespace Tests.BusinessLayer
         }
 
         [Fact]
-        public void B4_XmlFiles()
+        public void XmlFilesFactoryWritesReadsAndDeletes()
         {
             Assert.True(clsXmlFilesFactory.Insert(new clsXmlFiles { XmlID = 1, FileData = "<file name=\"a\" />" }));
             Assert.True(clsXmlFilesFactory.Insert(new clsXmlFiles { XmlID = 2, FileData = "<file name=\"b\" />" }));
@@ -138,7 +138,7 @@ namespace Tests.BusinessLayer
         }
 
         [Fact]
-        public void B5_FileRowAndContentsInOneTransaction()
+        public void FileRowAndContentsInOneTransaction()
         {
             clsObject file = SqlServerFixture.NewObject("c.pdf");
             var contents = new clsBinaryFiles { FileData = new byte[] { 1, 2, 3 } };
@@ -170,7 +170,7 @@ namespace Tests.BusinessLayer
 
         [Theory]
         [MemberData(nameof(BrokenRules))]
-        public void B6_BrokenRuleThrowsItsDescriptionAndWritesNothing(Func<bool> write, string description)
+        public void BrokenRuleThrowsItsDescriptionAndWritesNothing(Func<bool> write, string description)
         {
             clsTypeFactory.Insert(new clsType { ID = 1, Name = "pdf" });
             clsObjectFactory.Insert(SqlServerFixture.NewObject("a.pdf"));
