@@ -457,7 +457,7 @@ namespace WelroTra.BusinessLayer.DataLayer
 
 		internal void PopulateBusinessObjectFromReader(clsBinaryFiles businessObject, IDataReader dataReader)
 		{
-			businessObject.BinaryID = (int)dataReader.GetInt32(dataReader.GetOrdinal(clsBinaryFiles.clsBinaryFilesFields.BinaryID.ToString()));
+			businessObject.BinaryID = dataReader.GetInt32(dataReader.GetOrdinal(clsBinaryFiles.clsBinaryFilesFields.BinaryID.ToString()));
 			businessObject.FileData = (byte[])dataReader.GetValue(dataReader.GetOrdinal(clsBinaryFiles.clsBinaryFilesFields.FileData.ToString()));
 		}
 

@@ -482,8 +482,8 @@ namespace WelroTra.BusinessLayer.DataLayer
 		/// </summary>
 		internal void PopulateBusinessObjectFromReader(clsObject businessObject, IDataReader dataReader)
 		{
-			businessObject.ID = (int)dataReader.GetInt32(dataReader.GetOrdinal(clsObject.clsObjectFields.ID.ToString()));
-			businessObject.IDMaster = (long)dataReader.GetInt64(dataReader.GetOrdinal(clsObject.clsObjectFields.IDMaster.ToString()));
+			businessObject.ID = dataReader.GetInt32(dataReader.GetOrdinal(clsObject.clsObjectFields.ID.ToString()));
+			businessObject.IDMaster = dataReader.GetInt64(dataReader.GetOrdinal(clsObject.clsObjectFields.IDMaster.ToString()));
 			businessObject.FileName = dataReader[clsObject.clsObjectFields.FileName.ToString()] as string;
 			businessObject.Size = dataReader[clsObject.clsObjectFields.Size.ToString()] as string;
 			businessObject.TypeID = dataReader[clsObject.clsObjectFields.TypeID.ToString()] as byte?;

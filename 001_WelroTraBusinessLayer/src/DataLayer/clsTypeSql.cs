@@ -418,8 +418,8 @@ namespace WelroTra.BusinessLayer.DataLayer
 
 		internal void PopulateBusinessObjectFromReader(clsType businessObject, IDataReader dataReader)
 		{
-			businessObject.ID = (byte)dataReader.GetByte(dataReader.GetOrdinal(clsType.clsTypeFields.ID.ToString()));
-			businessObject.Name = (string)dataReader.GetString(dataReader.GetOrdinal(clsType.clsTypeFields.Name.ToString()));
+			businessObject.ID = dataReader.GetByte(dataReader.GetOrdinal(clsType.clsTypeFields.ID.ToString()));
+			businessObject.Name = dataReader.GetString(dataReader.GetOrdinal(clsType.clsTypeFields.Name.ToString()));
 		}
 
 		/// <summary>

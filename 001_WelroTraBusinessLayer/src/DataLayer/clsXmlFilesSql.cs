@@ -826,8 +826,8 @@ namespace WelroTra.BusinessLayer.DataLayer
 		/// </summary>
 		internal void PopulateBusinessObjectFromReader(clsXmlFiles businessObject, IDataReader dataReader)
 		{
-			businessObject.XmlID = (int)dataReader.GetInt32(dataReader.GetOrdinal(clsXmlFiles.clsXmlFilesFields.XmlID.ToString()));
-			businessObject.FileData = (string)dataReader.GetString(dataReader.GetOrdinal(clsXmlFiles.clsXmlFilesFields.FileData.ToString()));
+			businessObject.XmlID = dataReader.GetInt32(dataReader.GetOrdinal(clsXmlFiles.clsXmlFilesFields.XmlID.ToString()));
+			businessObject.FileData = dataReader.GetString(dataReader.GetOrdinal(clsXmlFiles.clsXmlFilesFields.FileData.ToString()));
 		}
 
 		/// <summary>
