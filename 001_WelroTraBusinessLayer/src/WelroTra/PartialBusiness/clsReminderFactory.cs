@@ -7,15 +7,15 @@ namespace WelroTra.PartialBusiness
     public class clsReminderFactory
     {
         static  WelroTra.BusinessLayer.DataLayer.clsObjectSql SqlObject = new BusinessLayer.DataLayer.clsObjectSql();
-        static  WelroTra.BusinessLayer.DataLayer.clsBinaryFilesSql BFiles = new BusinessLayer.DataLayer.clsBinaryFilesSql();
+        static  WelroTra.BusinessLayer.DataLayer.clsBinaryFilesSql SqlBinaryFiles = new BusinessLayer.DataLayer.clsBinaryFilesSql();
 
 
         /// <summary>
         /// Saves the object row and its binary contents in one transaction, so neither row is kept
-        /// without the other. BinaryID is copied from objects.ID after SqlObject.Insert runs, so
+        /// without the other. BinaryID is copied from businessObject.ID after SqlObject.Insert runs, so
         /// that call must come first.
         /// </summary>
-        public static bool Insert(WelroTra.BusinessLayer.clsObject objects,WelroTra.BusinessLayer.clsBinaryFiles BainFiles)
+        public static bool Insert(WelroTra.BusinessLayer.clsObject businessObject,WelroTra.BusinessLayer.clsBinaryFiles binaryFiles)
         {
 
             SqlCommand cmd = new SqlCommand();
@@ -31,9 +31,9 @@ namespace WelroTra.PartialBusiness
             try
             {
 
-                SqlObject.Insert(objects, cmd);
-                BainFiles.BinaryID = objects.ID;
-                BFiles.Insert(BainFiles, cmd);
+                SqlObject.Insert(businessObject, cmd);
+                binaryFiles.BinaryID = businessObject.ID;
+                SqlBinaryFiles.Insert(binaryFiles, cmd);
                 cmd.Transaction.Commit();
 
                 return true;
@@ -54,10 +54,10 @@ namespace WelroTra.PartialBusiness
 
 
          /// <summary>
-         /// Same transaction pattern as Insert, but BinaryID is not reassigned here, so BainFiles
+         /// Same transaction pattern as Insert, but BinaryID is not reassigned here, so binaryFiles
          /// must already carry the object's ID.
          /// </summary>
-         public static bool Update(WelroTra.BusinessLayer.clsObject objects,WelroTra.BusinessLayer.clsBinaryFiles BainFiles)
+         public static bool Update(WelroTra.BusinessLayer.clsObject businessObject,WelroTra.BusinessLayer.clsBinaryFiles binaryFiles)
         {
 
             SqlCommand cmd = new SqlCommand();
@@ -71,8 +71,8 @@ namespace WelroTra.PartialBusiness
             try
             {
                 
-                SqlObject.Updates(objects, cmd);
-                BFiles.Update(BainFiles, cmd);
+                SqlObject.Updates(businessObject, cmd);
+                SqlBinaryFiles.Update(binaryFiles, cmd);
                 cmd.Transaction.Commit();
 
                 return true;
