@@ -426,7 +426,7 @@ namespace Telbebex.Pc2Pos
             LogHelper.TxnLog.InfoFormat("Method : SendMessage0x91 Before Call - Txn Guid: \"{0}\",{1}amount: \"{2}\" ,{3}authorizationId : \"{4}\",{5}Token : \"{6}\"",
                 Transaction.TransactionUniqueId, Environment.NewLine, amount, Environment.NewLine, authorizationId, Environment.NewLine, token);
             byte[] msg;
-            byte[] sendMsg;
+            byte[] lrcBytes;
             byte[] amountTotalBcd;
             var amount1Bcd = new byte[8];
             var amount2Bcd = new byte[8];
@@ -438,7 +438,7 @@ namespace Telbebex.Pc2Pos
             var amount8Bcd = new byte[8];
             var amount9Bcd = new byte[8];
             var lastAmountBcd = new byte[8];
-            byte[] authorizationD;
+            byte[] authorizationIdShare;
 
             var pointingLen = 0;
 
@@ -454,7 +454,7 @@ namespace Telbebex.Pc2Pos
                 var amount8BcdSingle = new byte[8];
                 var authorizationIdSingle = Encoding.ASCII.GetBytes(authorizationId);
                 msg = new byte[1044];
-                sendMsg = new byte[msg.Length - 2];
+                lrcBytes = new byte[msg.Length - 2];
 
                 #region <<Normal Convention>>
 
@@ -529,8 +529,8 @@ namespace Telbebex.Pc2Pos
 
                 // The LRC covers every byte after STX up to the 0x03 (the rest of the buffer is
                 // zero) and is stored just past it, as in the split layout.
-                Array.Copy(msg, 1, sendMsg, 0, msg.Length - 2);
-                msg[pointingLen] = Utility.GetLRC(sendMsg);
+                Array.Copy(msg, 1, lrcBytes, 0, msg.Length - 2);
+                msg[pointingLen] = Utility.GetLRC(lrcBytes);
                 LogHelper.ErrorLog.InfoFormat("8888");
                 #endregion
             }
@@ -586,11 +586,11 @@ namespace Telbebex.Pc2Pos
 
                 var amount7BcdShare = new byte[8];
                 var amount8BcdShare = new byte[8];
-                authorizationD = Encoding.ASCII.GetBytes(authorizationId);
+                authorizationIdShare = Encoding.ASCII.GetBytes(authorizationId);
                 // 1124 bytes, as in PosClient: room for the receipt block (up to 350 characters
                 // of items and values) ahead of the 10 amount blocks of 8 bytes, ETX and LRC.
                 msg = new byte[1124];
-                sendMsg = new byte[msg.Length - 2];
+                lrcBytes = new byte[msg.Length - 2];
 
                 #region <<Normal Convention>>
 
@@ -618,7 +618,7 @@ namespace Telbebex.Pc2Pos
                 Array.Copy(amount7BcdShare, 0, msg, 16, 8);
                 Array.Copy(amount8BcdShare, 0, msg, 24, 8);
 
-                Array.Copy(authorizationD, 0, msg, 35, 6);
+                Array.Copy(authorizationIdShare, 0, msg, 35, 6);
 
                 if (strPrnList == "0")
                 {
@@ -666,11 +666,11 @@ namespace Telbebex.Pc2Pos
 
                 msg[pointingLen++] = 0x03;
 
-                Array.Copy(msg, 1, sendMsg, 0, msg.Length - 2);
+                Array.Copy(msg, 1, lrcBytes, 0, msg.Length - 2);
                 // The LRC is computed over every byte from index 1 to the end of the fixed buffer,
                 // not only up to pointingLen. It is stored just past the 0x03, and the send below
                 // includes it.
-                msg[pointingLen] = Utility.GetLRC(sendMsg);
+                msg[pointingLen] = Utility.GetLRC(lrcBytes);
                 #endregion
             }
             try
@@ -1054,9 +1054,7 @@ namespace Telbebex.Pc2Pos
                     _stateObject.WorkSocket = tempAsyncResult.Socket;
                     _stateObject.WorkSocket = _stateObject.WorkSocket.EndAccept(ar);
 
-                    // The receive length of 1024 assumes StateObject.Buffer holds at least 1024
-                    // bytes.
-                    _stateObject.WorkSocket.BeginReceive(_stateObject.Buffer, 0, 1024, SocketFlags.None, ReadCallback, _stateObject);
+                    _stateObject.WorkSocket.BeginReceive(_stateObject.Buffer, 0, StateObject.BufferSize, SocketFlags.None, ReadCallback, _stateObject);
                 }
             }
             catch (Exception e)
@@ -1123,9 +1121,9 @@ namespace Telbebex.Pc2Pos
                 // After EOT nothing more is read.
                 var msgRecd = new byte[bytesRead];
                 Array.Copy(state.Buffer, msgRecd, bytesRead);
-                if (state.Buffer[0] != 0x04)
+                if ((MessageState)state.Buffer[0] != MessageState.MsgEOT)
                 {
-                    state.WorkSocket.BeginReceive(state.Buffer, 0, 1024, SocketFlags.None, ReadCallback, state);
+                    state.WorkSocket.BeginReceive(state.Buffer, 0, StateObject.BufferSize, SocketFlags.None, ReadCallback, state);
                 }
 
                 if (bytesRead == 1)
