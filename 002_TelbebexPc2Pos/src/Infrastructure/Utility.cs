@@ -41,7 +41,7 @@ namespace Infrastructure
 			// Only '0'-'9' and uppercase 'A'-'F' are accepted; lowercase hex throws.
 			if( b>=0x30 && b<=0x39 )
 				return (byte)(b-0x30) ;
-			if(b>=(byte)'A' && b<=(byte)'F')
+			if(b>='A' && b<='F')
 				return (byte)(10+b-0x41) ;
 			
 			throw new Exception("Invalid Hex String") ;
@@ -115,7 +115,7 @@ namespace Infrastructure
 			for(int i = j; i < (len+j); i++) 
 			{
 				rs = (((i & 1) == 1) ? 0 : 4) ; 
-				c = (char)(((b[ offset + (i>>1) ] >> rs) & 0x0f) + (byte)'0') ;
+				c = (char)(((b[ offset + (i>>1) ] >> rs) & 0x0f) + '0') ;
 				if(c=='d')
 					c = '=' ;
 				s.Append(char.ToUpper(c)) ;
@@ -136,7 +136,7 @@ namespace Infrastructure
 			for(int i = j; i < (len+j); i++) 
 			{
 				rs = (((i & 1) == 1) ? 0 : 4) ; 
-				c = (char)(((b[ offset + (i>>1) ] >> rs) & 0x0f) + (byte)'0') ;
+				c = (char)(((b[ offset + (i>>1) ] >> rs) & 0x0f) + '0') ;
 				s.Append(char.ToUpper(c)) ;
 			}
 
@@ -174,8 +174,8 @@ namespace Infrastructure
 				hi = (char)((b[i] >> 4 & 0x0f) + '0') ;
 				lo = (char)((b[i] & 0x0f) + '0') ;
 				// Adding 7 moves ':' (nibble 10) to 'A', so 0x3C gives "3c".
-				hi = (char)((hi <= '9') ? hi : (char)(hi - 57 + 65 - 1)) ;
-				lo = (char)((lo <= '9') ? lo : (char)(lo - 57 + 65 - 1)) ;
+				hi = (hi <= '9') ? hi : (char)(hi - 57 + 65 - 1) ;
+				lo = (lo <= '9') ? lo : (char)(lo - 57 + 65 - 1) ;
 				s.Append(char.ToLower(hi)) ;
 				s.Append(char.ToLower(lo)) ;
 			}
