@@ -203,7 +203,7 @@ namespace RenmeRen
         /// </summary>
         public static ITelbebexLog GetLogger(string name, LogType logType)
         {
-            System.Xml.XmlDocument configFile = new System.Xml.XmlDocument();
+            System.Xml.XmlDocument configFile;
             ReadConfigFile(ConfigFileName, _InitialConfigValue, out configFile);
 
 
