@@ -12,8 +12,8 @@ namespace WelroTra.PartialBusiness
 
         /// <summary>
         /// Saves the object row and its binary contents in one transaction, so neither row is kept
-        /// without the other. BinaryID is copied from businessObject.ID after SqlObject.Insert runs, so
-        /// that call must come first.
+        /// without the other. BinaryID is copied from businessObject.ID after SqlObject.Insert runs,
+        /// so that call must come first.
         /// </summary>
         public static bool Insert(WelroTra.BusinessLayer.clsObject businessObject,WelroTra.BusinessLayer.clsBinaryFiles binaryFiles)
         {
